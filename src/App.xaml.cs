@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FightScoreboard;
+
+public partial class App : Application
+{
+}
