@@ -59,6 +59,9 @@ public class ObsWebSocketClient : IDisposable
         await SendAsync(identify, ct);
 
         var identified = await ReceiveAsync(ct);
+        // obs-websocket v5 refuses a login by closing the socket (4009 for a wrong password).
+        if (_ws.CloseStatus is { } closeStatus)
+            throw new Exception($"OBS 鉴权失败 (code={(int)closeStatus}): {_ws.CloseStatusDescription}");
         var op = identified?["op"]?.GetValue<int>() ?? -1;
         if (op != 2)
         {
@@ -191,6 +194,7 @@ public class ObsWebSocketClient : IDisposable
                 result = await _ws!.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                 ms.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
+            if (result.MessageType == WebSocketMessageType.Close) return null;
             return JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray()));
         }
         finally
