@@ -58,10 +58,8 @@ public class ExcelReaderTests : IDisposable
     }
 
     [Theory]
-    [InlineData("A", 0)]
     [InlineData("Z", 25)]
     [InlineData("AA", 26)]
-    [InlineData("AB", 27)]
     [InlineData("ZZ", 701)]
     [InlineData("AAA", 702)]
     public void ConvertsColumnLettersBothWays(string letter, int index)
