@@ -25,10 +25,14 @@ public static class ExcelReader
         {
             try
             {
-                // The filter increments the count, so the first two IOExceptions wait 300 ms and
-                // retry, and the third falls to the next catch. The order of the catch clauses
-                // matters.
+                // A missing file or folder is passed on as it is. For any other IOException the
+                // filter increments the count, so the first two wait 300 ms and retry, and the third
+                // falls to the last catch. The order of the catch clauses matters.
                 return OpenShared(filePath);
+            }
+            catch (IOException ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
+            {
+                throw;
             }
             catch (IOException) when (++attempts < 3)
             {
@@ -109,9 +113,14 @@ public static class ExcelReader
                 ? cell.DateCellValue.ToString() ?? ""
                 : cell.NumericCellValue.ToString(),
             CellType.Boolean => cell.BooleanCellValue.ToString(),
-            CellType.Formula => cell.CachedFormulaResultType != CellType.String
-                ? cell.NumericCellValue.ToString()
-                : cell.StringCellValue ?? "",
+            CellType.Formula => cell.CachedFormulaResultType switch
+            {
+                CellType.String => cell.StringCellValue ?? "",
+                CellType.Boolean => cell.BooleanCellValue.ToString(),
+                CellType.Error => FormulaError.ForInt(cell.ErrorCellValue).String,
+                _ => cell.NumericCellValue.ToString()
+            },
+            CellType.Error => FormulaError.ForInt(cell.ErrorCellValue).String,
             _ => cell.StringCellValue ?? ""
         };
     }

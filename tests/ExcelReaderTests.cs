@@ -14,7 +14,8 @@ public class ExcelReaderTests : IDisposable
 
     /// <summary>
     /// Sheet 名单: a header row, then Alice/42, a missing row, a row without column A, a blank
-    /// name and a padded name. A second sheet 其他 is empty.
+    /// name and a padded name; column B ends with formulas whose cached results are a boolean and an
+    /// error, and a literal error. A second sheet 其他 is empty.
     /// </summary>
     private string WriteWorkbook(string extension)
     {
@@ -28,7 +29,12 @@ public class ExcelReaderTests : IDisposable
         alice.CreateCell(1).SetCellValue(42);
         sheet.CreateRow(3).CreateCell(1).SetCellValue(7);
         sheet.CreateRow(4).CreateCell(0).SetCellValue("   ");
-        sheet.CreateRow(5).CreateCell(0).SetCellValue(" Bob ");
+        var bob = sheet.CreateRow(5);
+        bob.CreateCell(0).SetCellValue(" Bob ");
+        bob.CreateCell(1).SetCellFormula("1>0");
+        sheet.CreateRow(6).CreateCell(1).SetCellFormula("1/0");
+        sheet.CreateRow(7).CreateCell(1).SetCellErrorValue(FormulaError.NA.Code);
+        workbook.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
         workbook.CreateSheet("其他");
 
         var path = Path.Combine(_dir, "roster" + extension);
@@ -45,7 +51,7 @@ public class ExcelReaderTests : IDisposable
 
         Assert.Equal(new[] { "名单", "其他" }, ExcelReader.GetSheetNames(path));
         Assert.Equal(new[] { "Alice", "Bob" }, ExcelReader.ReadColumn(path, "名单", 0, skipHeader: true));
-        Assert.Equal(new[] { "分数", "42", "7" }, ExcelReader.ReadColumn(path, "名单", 1, skipHeader: false));
+        Assert.Equal(new[] { "分数", "42", "7", "True", "#DIV/0!", "#N/A" }, ExcelReader.ReadColumn(path, "名单", 1, skipHeader: false));
     }
 
     [Fact]
