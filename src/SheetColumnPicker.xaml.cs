@@ -1,9 +1,7 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 
 namespace FightScoreboard
 {
@@ -42,29 +40,6 @@ namespace FightScoreboard
             SheetName = sheet;
             ColumnIndex = ExcelReader.ColumnLetterToIndex(col);
             // Setting DialogResult closes the dialog and makes ShowDialog return true.
-            DialogResult = true;
-        }
-    }
-
-    /// <summary>
-    /// 通用文本输入对话框
-    /// </summary>
-    public partial class TextInputDialog : Window
-    {
-        public string InputText { get; private set; } = "";
-
-        public TextInputDialog(string title, string hint)
-        {
-            InitializeComponent();
-            Title = title;
-            TxtHint.Text = hint;
-            TxtInput.Focus();
-        }
-
-        private void BtnOk_Click(object sender, RoutedEventArgs e)
-        {
-            // Whitespace-only input is still accepted and returns an empty string.
-            InputText = TxtInput.Text.Trim();
             DialogResult = true;
         }
     }
