@@ -136,9 +136,8 @@ public partial class ImagePicker : Window
 
         var grid = new Grid();
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        // This is the fixed label row. It must stay equal to LabelHeight, or the image row and the
-        // computed tile height disagree.
-        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(18) });
+        // This is the fixed label row, the same LabelHeight that the computed tile height counts.
+        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(LabelHeight) });
 
         if (img == null)
         {
@@ -213,11 +212,11 @@ public partial class ImagePicker : Window
         AdjustThumbSize(e.Delta > 0 ? ThumbStep : -ThumbStep);
     }
 
-    private System.Windows.Media.Imaging.BitmapImage? LoadThumb(string path)
+    private BitmapImage? LoadThumb(string path)
     {
         try
         {
-            var bmp = new System.Windows.Media.Imaging.BitmapImage();
+            var bmp = new BitmapImage();
             bmp.BeginInit();
             bmp.UriSource = new Uri(path);
             // 为了清晰度（比如放到 256px）需要更多像素，这里采用 320 的解码宽度兼顾速度与清晰
