@@ -139,7 +139,7 @@ public static class ExcelReader
         {
             char c = upper[i];
             if (c >= 'A' && c <= 'Z')
-                result = result * 26 + (char.ToUpper(c) - 'A' + 1);
+                result = result * 26 + (c - 'A' + 1);
         }
         return result - 1; // 转为 0-based
     }

@@ -75,7 +75,7 @@ public class GlobalHotkeyManager : IDisposable
 
         // 字母键 (A, B, ..., Z)
         for (char c = 'A'; c <= 'Z'; c++)
-            m[c.ToString()] = (uint)c;
+            m[c.ToString()] = c;
 
         // 功能键和符号
         m["Multiply"] = 0x6A;    // *

@@ -82,10 +82,10 @@ public class ObsWebSocketClient : IDisposable
     /// </summary>
     private string BuildAuth(string challenge, string salt, string password)
     {
-        var secret1 = Convert.ToBase64String(
+        var secret = Convert.ToBase64String(
             SHA256.HashData(Encoding.UTF8.GetBytes(password + salt)));
         return Convert.ToBase64String(
-            SHA256.HashData(Encoding.UTF8.GetBytes(secret1 + challenge)));
+            SHA256.HashData(Encoding.UTF8.GetBytes(secret + challenge)));
     }
 
     public async Task<JsonNode?> CallAsync(string requestType, JsonObject? requestData = null,
@@ -185,22 +185,15 @@ public class ObsWebSocketClient : IDisposable
         // Messages larger than 256 KB arrive in several chunks. These are appended until
         // EndOfMessage, so the buffer does not cap message size.
         var buffer = new byte[256 * 1024];
-        var ms = new MemoryStream();
-        try
+        using var ms = new MemoryStream();
+        WebSocketReceiveResult result;
+        do
         {
-            WebSocketReceiveResult result;
-            do
-            {
-                result = await _ws!.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
-                ms.Write(buffer, 0, result.Count);
-            } while (!result.EndOfMessage);
-            if (result.MessageType == WebSocketMessageType.Close) return null;
-            return JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray()));
-        }
-        finally
-        {
-            ms.Dispose();
-        }
+            result = await _ws!.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
+            ms.Write(buffer, 0, result.Count);
+        } while (!result.EndOfMessage);
+        if (result.MessageType == WebSocketMessageType.Close) return null;
+        return JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray()));
     }
 
     public async Task DisconnectAsync()
