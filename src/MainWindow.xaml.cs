@@ -1,7 +1,4 @@
 using System.Windows.Controls.Primitives;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text.Json;
